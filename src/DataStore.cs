@@ -390,7 +390,7 @@ namespace EvviZa
 						throw new Exception("Crc Check Failed. File May Be Corrupt.");
 				}
 				//get file store type
-				_FileData.Position = HEADER_SIZE -8;
+				_FileData.Position = HEADER_SIZE - 4;
                 int intType = ReadInteger();
                 StorageType fileType = (StorageType)intType;
 				if (_StorageType != fileType)
@@ -520,7 +520,7 @@ namespace EvviZa
 				if (~_Crc != diskcrc)
 					throw new Exception("Crc Check Failed. File May Be Corrupt.");
 				//get file store type
-				_FileData.Position = HEADER_SIZE -8;
+				_FileData.Position = HEADER_SIZE - 4;
 
                 int intType = ReadInteger();
                 StorageType fileType = (StorageType)intType;
@@ -643,7 +643,7 @@ namespace EvviZa
 				_UsingCRC = false;
 
 				//get file store type
-				_FileData.Position = HEADER_SIZE - 8;
+				_FileData.Position = HEADER_SIZE - 4;
 
                 int intType = ReadInteger();
                 StorageType fileType = (StorageType)intType;
@@ -753,7 +753,7 @@ namespace EvviZa
 						throw new Exception("Crc Check Failed. File May Be Corrupt.");
 				}
 				//get file store type
-				_FileData.Position = HEADER_SIZE - 8;
+				_FileData.Position = HEADER_SIZE - 4;
 
                 int intType = ReadInteger();
                 _StorageType = (StorageType)intType;
