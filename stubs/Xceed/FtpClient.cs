@@ -68,7 +68,8 @@ namespace Xceed.Ftp
         }
 
         /// <summary>
-        /// Opens the control connection and reads the greeting; Login follows.
+        /// Sets up the session for this server. FluentFTP opens the connection and logs in as one
+        /// step, so the connection is opened by Login.
         /// </summary>
         public void Connect(string hostName, int port)
         {
@@ -90,11 +91,12 @@ namespace Xceed.Ftp
             }
             m_Client.Host = hostName;
             m_Client.Port = port;
-            m_Client.Credentials = null;
             m_Client.Encoding = Encoding;
             m_Client.LegacyLogger = OnLog;
             Fluent.FtpConfig config = m_Client.Config;
             config.LogDurations = false;
+            config.LogUserName = true;
+            config.LogPassword = true;
             config.SocketKeepAlive = KeepAliveInterval > 0;
             config.Noop = KeepAliveInterval > 0;
             config.NoopInterval = KeepAliveInterval * 1000;
@@ -124,8 +126,24 @@ namespace Xceed.Ftp
                 config.DataConnectionConnectTimeout = Timeout * 1000;
                 config.DataConnectionReadTimeout = Timeout * 1000;
             }
+        }
+
+        public void Login(string userName, string password)
+        {
+            Login(userName, password, string.Empty);
+        }
+
+        /// <summary>
+        /// Opens the connection set up by Connect and logs in (USER, PASS, and ACCT when asked).
+        /// </summary>
+        public void Login(string userName, string password, string account)
+        {
+            if (m_Client == null)
+                throw new InvalidOperationException("The client is not connected.");
+            SetState(FtpClientState.LoggingIn);
             try
             {
+                m_Client.Credentials = new NetworkCredential(userName, password, account);
                 m_Client.Connect();
                 SetState(FtpClientState.Ready);
             }
@@ -134,28 +152,6 @@ namespace Xceed.Ftp
                 Close();
                 throw Failure(e);
             }
-        }
-
-        public void Login(string userName, string password)
-        {
-            Login(userName, password, string.Empty);
-        }
-
-        public void Login(string userName, string password, string account)
-        {
-            Run(FtpClientState.LoggingIn, delegate
-            {
-                Fluent.FtpReply reply = m_Client.Execute("USER " + userName);
-                if (reply.Code == "331")
-                    reply = m_Client.Execute("PASS " + password);
-                if (reply.Code == "332")
-                    reply = m_Client.Execute("ACCT " + account);
-                if (!reply.Success)
-                    throw new FtpCommandException(reply);
-                // A reconnect by FluentFTP logs in again with these.
-                m_Client.Credentials = new NetworkCredential(userName, password, account);
-                return null;
-            });
         }
 
         /// <summary>
@@ -356,9 +352,6 @@ namespace Xceed.Ftp
         {
             while (e.InnerException != null && !(e is FtpCommandException))
                 e = e.InnerException;
-            FtpCommandException command = e as FtpCommandException;
-            if (command != null)
-                return new Exception(command.CompletionCode + " " + command.Message, e);
             return new Exception(e.Message, e);
         }
 
@@ -393,7 +386,12 @@ namespace Xceed.Ftp
             {
                 ReplyReceivedEventArgs args = new ReplyReceivedEventArgs();
                 args.Reply = new FtpReply();
-                args.Reply.Lines = message.Substring(REPLY_LOG.Length).Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
+                args.Reply.Lines = message.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
+                for (int i = 0; i < args.Reply.Lines.Length; i++)
+                {
+                    if (args.Reply.Lines[i].StartsWith(REPLY_LOG))
+                        args.Reply.Lines[i] = args.Reply.Lines[i].Substring(REPLY_LOG.Length);
+                }
                 Raise(ReplyReceived, args);
             }
         }
