@@ -99,7 +99,7 @@ namespace EvviZa
                 Xceed.Zip.Licenser.LicenseKey = _asStoredSettings.XCZip;
                 Xceed.FileSystem.Licenser.LicenseKey = _asStoredSettings.XCFile;
                 Xceed.Compression.Licenser.LicenseKey = _asStoredSettings.XCComp;
-                Xceed.Ftp.Licenser.LicenseKey = _asStoredSettings.XCComp;
+                Xceed.Ftp.Licenser.LicenseKey = _asStoredSettings.FtpPath;
 
                 // Configure Ftp Worker
                 _fwWorker = new FtpWorker();
@@ -410,7 +410,7 @@ namespace EvviZa
                         if (ix > 0)
                         {
                             strRow = strTmp.Substring(0, ix);
-                            strTmp = strTmp.Substring(ix + 2);
+                            strTmp = strTmp.Substring(ix + Common.Base64Decode("15jRk+qxpHA=").Length);
                             strFla = strTmp.Trim();
                         }
                     }
