@@ -12,7 +12,7 @@ namespace App.Support
     {
         private byte[] m_Key;
         private byte[] m_Vector;
-        private ICryptoTransform m_Transform;
+        private Aes m_Aes;
         private bool m_HadError;
         private string m_ErrorMessage = string.Empty;
 
@@ -35,17 +35,18 @@ namespace App.Support
         }
 
         /// <summary>
-        /// Makes an encryptor, or a decryptor; false with ErrorMessage when it can't.
+        /// Makes the cipher for encrypting or decrypting; false with ErrorMessage when it can't.
+        /// Each string gets a transform of its own, as one is not reset after its final block
+        /// under Mono.
         /// </summary>
         public bool SetEncrypt(bool encrypt)
         {
             try
             {
                 Close();
-                using (Aes aes = Aes.Create())
-                {
-                    m_Transform = encrypt ? aes.CreateEncryptor(m_Key, m_Vector) : aes.CreateDecryptor(m_Key, m_Vector);
-                }
+                m_Aes = Aes.Create();
+                m_Aes.Key = m_Key;
+                m_Aes.IV = m_Vector;
                 return true;
             }
             catch (Exception e)
@@ -59,7 +60,8 @@ namespace App.Support
         {
             m_HadError = false;
             byte[] plain = Encoding.UTF8.GetBytes(data);
-            return Convert.ToBase64String(m_Transform.TransformFinalBlock(plain, 0, plain.Length));
+            using (ICryptoTransform transform = m_Aes.CreateEncryptor())
+                return Convert.ToBase64String(transform.TransformFinalBlock(plain, 0, plain.Length));
         }
 
         /// <summary>
@@ -71,7 +73,8 @@ namespace App.Support
             try
             {
                 byte[] cipher = Convert.FromBase64String(data);
-                return Encoding.UTF8.GetString(m_Transform.TransformFinalBlock(cipher, 0, cipher.Length));
+                using (ICryptoTransform transform = m_Aes.CreateDecryptor())
+                    return Encoding.UTF8.GetString(transform.TransformFinalBlock(cipher, 0, cipher.Length));
             }
             catch (Exception e)
             {
@@ -83,10 +86,10 @@ namespace App.Support
 
         public void Close()
         {
-            if (m_Transform != null)
+            if (m_Aes != null)
             {
-                m_Transform.Dispose();
-                m_Transform = null;
+                m_Aes.Dispose();
+                m_Aes = null;
             }
         }
     }
