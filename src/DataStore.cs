@@ -1279,7 +1279,7 @@ namespace EvviZa
 			else
 				kind = DateTimeKind.Unspecified;
 
-			return new DateTime(yy, mo, dd, hr, mi, sc, kind);
+			return new DateTime(yy, mo, dd, hr, mi, sc, ms, kind);
 		}
 
 		public Color ReadColor()
@@ -1295,7 +1295,7 @@ namespace EvviZa
 			{ //color values
 				//A:12,23,34
 
-				what = what.Substring(4);
+				what = what.Substring(2);
 				string[] args = what.Split(new char[] { ',' });
 				// FromArgb with three values gives alpha 255, because WriteColor stores only red,
 				// green and blue.
