@@ -185,7 +185,7 @@ namespace Xceed.Ftp
 
         public void ChangeToParentFolder()
         {
-            Command(FtpClientState.ChangingToParentFolder, "CDUP");
+            Command(FtpClientState.ChangingToParentFolder, "CWD ..");
         }
 
         /// <summary>
