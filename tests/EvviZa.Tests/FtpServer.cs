@@ -29,11 +29,17 @@ namespace EvviZa.Tests
             _process = Process.Start(info);
             _process.ErrorDataReceived += (sender, e) => { lock (_log) _log.AppendLine(e.Data); };
             _process.BeginErrorReadLine();
+            WaitFor(Port);
+        }
+
+        /// <summary>Waits until a server listens on the loopback port.</summary>
+        public static void WaitFor(int port)
+        {
             for (int i = 0; i < 100; i++)
             {
                 try
                 {
-                    using (new TcpClient("127.0.0.1", Port))
+                    using (new TcpClient("127.0.0.1", port))
                         return;
                 }
                 catch (SocketException)
@@ -41,7 +47,7 @@ namespace EvviZa.Tests
                     Thread.Sleep(100);
                 }
             }
-            throw new Exception("pyftpdlib did not start");
+            throw new Exception("nothing listens on port " + port);
         }
 
         /// <summary>The server's log: connections, logins and commands.</summary>
@@ -72,7 +78,7 @@ namespace EvviZa.Tests
             return folder;
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
