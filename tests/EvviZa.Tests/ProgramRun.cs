@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
 
 namespace EvviZa.Tests
 {
@@ -14,6 +16,15 @@ namespace EvviZa.Tests
         public static readonly string Stubs = FindStubs();
         public readonly string Folder = FtpServer.Temporary("evviza-run-");
         private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+
+        /// <summary>
+        /// One X connection held for the whole test run: Xvfb resets when its last client leaves,
+        /// and a program that starts during the reset can't open the display.
+        /// </summary>
+        private static readonly IntPtr Display = XOpenDisplay(null);
+
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(string name);
 
         public ProgramRun()
         {
@@ -65,6 +76,17 @@ namespace EvviZa.Tests
         public string Read(string name)
         {
             return File.Exists(PathOf(name)) ? File.ReadAllText(PathOf(name)) : null;
+        }
+
+        /// <summary>
+        /// Whether the main-program stand-in recorded its start within the time given: the program
+        /// starts it without waiting and exits.
+        /// </summary>
+        public bool MainProgramStarted(int seconds)
+        {
+            for (int i = 0; i < seconds * 10 && Read("hWeFKYstcJ8=.started") == null; i++)
+                Thread.Sleep(100);
+            return Read("hWeFKYstcJ8=.started") != null;
         }
 
         public void Dispose()

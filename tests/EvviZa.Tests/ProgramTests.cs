@@ -12,7 +12,6 @@ namespace EvviZa.Tests
     {
         private const string Argument = "r4cj1nNyMjE=";
         private const string ErrorFile = "3PQVYlgbHJI=";
-        private const string Started = "hWeFKYstcJ8=.started";
         private readonly FtpServer _server = new FtpServer();
         private readonly ProgramRun _run = new ProgramRun();
 
@@ -34,7 +33,7 @@ namespace EvviZa.Tests
             Assert.Equal(0, _run.Start(argument));
 
             Assert.DoesNotContain("USER", _server.Log);
-            Assert.Null(_run.Read(Started));
+            Assert.False(_run.MainProgramStarted(2));
             Assert.Equal("old local copy of k0mZCg8iWkA=", _run.Read("k0mZCg8iWkA="));
         }
 
@@ -58,7 +57,7 @@ namespace EvviZa.Tests
             Assert.NotNull(_run.Read(ErrorFile));
             Assert.DoesNotContain("USER", _server.Log);
             Assert.Equal("old local copy of 6FnDnIvKKdo=", _run.Read("6FnDnIvKKdo="));
-            Assert.Null(_run.Read(Started));
+            Assert.False(_run.MainProgramStarted(2));
         }
 
         [Fact]
@@ -75,7 +74,7 @@ namespace EvviZa.Tests
                 Assert.Equal("server copy of " + name + "\n", _run.Read(name));
             foreach (string name in new[] { "ZY7um1ytW6E=", "9BY5SVZj2UU=", "PkSZVbJS6rM=", "OldsVReXjU4=", "+aFrqB9gnSU=", ErrorFile })
                 Assert.Null(_run.Read(name));
-            Assert.NotNull(_run.Read(Started));
+            Assert.True(_run.MainProgramStarted(10));
             string[] logs = Directory.GetFiles(_server.PathOf("update/LtlWrmuXdAU="));
             string log = Assert.Single(logs);
             Assert.EndsWith("kC6y99xywVI=alphanL7BaanMCHY=", log);
@@ -97,7 +96,7 @@ namespace EvviZa.Tests
             Assert.Equal("server copy of KV4i1NgXmIc=\n", _run.Read("KV4i1NgXmIc="));
             Assert.Empty(Directory.GetFiles(_server.PathOf("update/LtlWrmuXdAU=")));
             Assert.Null(_run.Read(ErrorFile));
-            Assert.NotNull(_run.Read(Started));
+            Assert.True(_run.MainProgramStarted(10));
         }
 
         [Theory]
@@ -119,7 +118,7 @@ namespace EvviZa.Tests
                 Assert.Equal("old local copy of " + name, _run.Read(name));
             Assert.Null(_run.Read("ZY7um1ytW6E="));
             Assert.NotNull(_run.Read(ErrorFile));
-            Assert.Null(_run.Read(Started));
+            Assert.False(_run.MainProgramStarted(2));
         }
     }
 }
