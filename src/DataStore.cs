@@ -888,8 +888,9 @@ namespace EvviZa
 		}
 
 		/// <summary>
-		/// For a writable file, stores the complement of the running CRC at offset 17 (7 + 4 + 6).
-		/// Errors while closing are swallowed. The cipher is released even for a read-only file.
+		/// For a writable file whose running CRC was kept, stores its complement at offset 17
+		/// (7 + 4 + 6); otherwise the stored CRC is left as it is. Errors while closing are
+		/// swallowed. The cipher is released even for a read-only file.
 		/// </summary>
 		public void Close()
 		{
@@ -903,7 +904,7 @@ namespace EvviZa
 
 				try
 				{
-					if (!_ReadOnly)
+					if (!_ReadOnly && _UsingCRC)
 					{
 						_FileData.Position = _MyHeader.Length + 4 + 6;
 						byte[] data = System.BitConverter.GetBytes(~_Crc);

@@ -98,9 +98,14 @@ namespace EvviZa.Tests
         public void AChangedByteFailsTheCrcCheckUnlessTheCheckIsSkipped()
         {
             Created(DataStore.StorageType.DataStorage).Close();
+            DataStore store = new DataStore(_file, DataStore.StorageType.DataStorage);
+            // Written with the check skipped, the file keeps its CRC.
+            Assert.True(store.Open(true, true), store.ErrorMessage);
+            store.Close();
+            Assert.True(store.Open(), store.ErrorMessage);
+            store.Close();
             Change(DataStore.HEADER_SIZE, 0x99);
 
-            DataStore store = new DataStore(_file, DataStore.StorageType.DataStorage);
             Assert.False(store.Open());
             Assert.False(store.Opened);
             Assert.Contains("Crc Check Failed", store.ErrorMessage);
