@@ -262,6 +262,14 @@ namespace EvviZa {
       }
       catch (Exception X) {
         m_ErrorMessage = Strings.ERROR_CONNECT + X.Message;
+        // A failure after the library connected, such as a refused login, closes its connection,
+        // so a later Connect can start again.
+        if (!m_Connected && m_Ftp.State != FtpClientState.Disconnected) {
+          try {
+            m_Ftp.Disconnect();
+          } catch {
+          }
+        }
         return false;
       }
     }

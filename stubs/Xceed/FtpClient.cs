@@ -134,7 +134,8 @@ namespace Xceed.Ftp
         }
 
         /// <summary>
-        /// Opens the connection set up by Connect and logs in (USER, PASS, and ACCT when asked).
+        /// Opens the connection set up by Connect and logs in (USER, PASS, and ACCT when asked). A
+        /// refused login leaves the connection open, as an FTP server keeps it for another USER.
         /// </summary>
         public void Login(string userName, string password, string account)
         {
@@ -149,7 +150,10 @@ namespace Xceed.Ftp
             }
             catch (Exception e)
             {
-                Close();
+                if (m_Client.IsConnected)
+                    SetState(FtpClientState.Ready);
+                else
+                    Close();
                 throw Failure(e);
             }
         }
