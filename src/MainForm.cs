@@ -51,6 +51,7 @@ namespace EvviZa
             if (args.Length != 2)
             {
                 Application.Exit();
+                return;
             }
             if (args.Length > 1 && !args[1].Equals(Common.Base64Decode("r4cj1nNyMjE=")))
             {
@@ -508,7 +509,7 @@ namespace EvviZa
                 // Delete the old files
                 for (int i = 0; i < l2.Count; i++)
                 {
-                    bool bDel = Common.DeleteFile(l2[i]);
+                    bool bDel = Common.DeleteFile(Path.Combine(strMyFolder, l2[i]));
                     lb[i] = false;
                 }
 
@@ -559,6 +560,9 @@ namespace EvviZa
                 // Are we go or nogo
                 if (!bGo)
                 {
+                    // Disconnect
+                    _fwWorker.Disconnect();
+
                     // On verge of terminating
                     _bExiting = false;
                     return Constants.ErrorCode.NONE;
@@ -675,7 +679,7 @@ namespace EvviZa
                     if (lb[i])
                     {
                         // Yup, put back
-                        Common.MoveFile(l2[i], l1[i], out strError, true);
+                        Common.MoveFile(Path.Combine(strMyFolder, l2[i]), Path.Combine(strMyFolder, l1[i]), out strError, true);
                     }
                 }
 

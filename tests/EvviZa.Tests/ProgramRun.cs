@@ -61,11 +61,12 @@ namespace EvviZa.Tests
         }
 
         /// <summary>
-        /// Starts the program from its folder, as the main program does, and waits for its exit.
+        /// Starts the program from its folder, as the main program does, or from the working folder
+        /// given, and waits for its exit.
         /// </summary>
-        public int Start(string argument)
+        public int Start(string argument, string workingFolder = null)
         {
-            return Mono("EvviZa.exe " + argument);
+            return Mono(PathOf("EvviZa.exe") + " " + argument, workingFolder);
         }
 
         public string PathOf(string name)
@@ -94,10 +95,10 @@ namespace EvviZa.Tests
             Directory.Delete(Folder, true);
         }
 
-        private int Mono(string arguments)
+        private int Mono(string arguments, string workingFolder = null)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", arguments);
-            info.WorkingDirectory = Folder;
+            info.WorkingDirectory = workingFolder ?? Folder;
             info.UseShellExecute = false;
             using (Process process = Process.Start(info))
             {

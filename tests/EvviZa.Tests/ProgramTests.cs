@@ -112,7 +112,8 @@ namespace EvviZa.Tests
             }
             _run.Configure(_server);
 
-            _run.Start(Argument);
+            // Started from another working folder, the program still puts back its own files.
+            _run.Start(Argument, Directory.CreateDirectory(_run.PathOf("elsewhere")).FullName);
 
             foreach (string name in ProgramRun.Files)
                 Assert.Equal("old local copy of " + name, _run.Read(name));
