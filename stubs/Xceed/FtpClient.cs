@@ -139,23 +139,12 @@ namespace Xceed.Ftp
         /// </summary>
         public void Login(string userName, string password, string account)
         {
-            if (m_Client == null)
-                throw new InvalidOperationException("The client is not connected.");
-            SetState(FtpClientState.LoggingIn);
-            try
+            Run(FtpClientState.LoggingIn, delegate
             {
                 m_Client.Credentials = new NetworkCredential(userName, password, account);
                 m_Client.Connect();
-                SetState(FtpClientState.Ready);
-            }
-            catch (Exception e)
-            {
-                if (m_Client.IsConnected)
-                    SetState(FtpClientState.Ready);
-                else
-                    Close();
-                throw Failure(e);
-            }
+                return null;
+            });
         }
 
         /// <summary>
