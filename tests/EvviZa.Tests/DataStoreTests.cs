@@ -9,7 +9,7 @@ using Xunit;
 namespace EvviZa.Tests
 {
     /// <summary>
-    /// Jobs 6 to 10: DataStore as the larger program calls it, with the real CryptoEngine.
+    /// DataStore as the larger program calls it, with the real CryptoEngine.
     /// </summary>
     public class DataStoreTests : IDisposable
     {

@@ -12,7 +12,7 @@ using Xunit;
 namespace EvviZa.Tests
 {
     /// <summary>
-    /// Jobs 11 to 14: FtpWorker through the Xceed stand-in and FluentFTP, against pyftpdlib.
+    /// FtpWorker through the Xceed stand-in and FluentFTP, against pyftpdlib.
     /// </summary>
     public class FtpWorkerTests : IDisposable
     {

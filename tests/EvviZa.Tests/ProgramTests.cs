@@ -6,7 +6,7 @@ using Xunit;
 namespace EvviZa.Tests
 {
     /// <summary>
-    /// Jobs 1 to 5: the built program run as a process from its folder, against pyftpdlib.
+    /// The built program run as a process from its folder, against pyftpdlib.
     /// </summary>
     public class ProgramTests : IDisposable
     {
