@@ -119,7 +119,7 @@ namespace EvviZa
                 // Retains the file's position.
 				long pos = _FileData.Position;
 				_FileData.Position = _dtOffset;
-				_build_yr = (int)ReadShort();
+				_build_yr = ReadShort();
 				_build_mo = ReadByte();
 				_build_day = ReadByte();
 				_build_hr = ReadByte();
@@ -139,7 +139,7 @@ namespace EvviZa
 
 				// Unlike EffectiveDate, this leaves the stream just past the date, at offset 17.
 				_FileData.Position = _dtOffset;
-				_build_yr = (int)ReadShort();
+				_build_yr = ReadShort();
 				_build_mo = ReadByte();
 				_build_day = ReadByte();
 				_build_hr = ReadByte();
@@ -373,13 +373,13 @@ namespace EvviZa
 					{
 						if (filealldata >= DEF_BUFFSIZE)
 						{
-							int n = _FileData.Read(data, 0, (int)DEF_BUFFSIZE);
+							_FileData.Read(data, 0, DEF_BUFFSIZE);
 							UpdateCrc(data, DEF_BUFFSIZE);
 							filealldata -= DEF_BUFFSIZE;
 						}
 						else
 						{
-							int n1 = _FileData.Read(data, 0, (int)filealldata);
+							_FileData.Read(data, 0, (int)filealldata);
 							UpdateCrc(data, (int)filealldata);
 							filealldata = 0;
 						}
@@ -427,7 +427,7 @@ namespace EvviZa
             _ErrorMsg = string.Empty;
 			_UsingCRC = false;
 			_Crc = 0xffffffff;
-			bool opened = false; ;
+			bool opened = false;
 			int ntimes = 10;
 			_CanUpdate = false;
 
@@ -505,13 +505,13 @@ namespace EvviZa
 				{
 					if (filealldata >= DEF_BUFFSIZE)
 					{
-						int n = _FileData.Read(data, 0, (int)DEF_BUFFSIZE);
+						_FileData.Read(data, 0, DEF_BUFFSIZE);
 						UpdateCrc(data, DEF_BUFFSIZE);
 						filealldata -= DEF_BUFFSIZE;
 					}
 					else
 					{
-						int n1 = _FileData.Read(data, 0, (int)filealldata);
+						_FileData.Read(data, 0, (int)filealldata);
 						UpdateCrc(data, (int)filealldata);
 						filealldata = 0;
 					}
@@ -562,7 +562,7 @@ namespace EvviZa
 			_ErrorMsg = string.Empty;
 			_UsingCRC = false;
 			_Crc = 0xffffffff;
-			bool opened = false; ;
+			bool opened = false;
 			int ntimes = 10;
 			_CanUpdate = false;
 
@@ -737,13 +737,13 @@ namespace EvviZa
 					{
 						if (filealldata >= DEF_BUFFSIZE)
 						{
-							int n = _FileData.Read(data, 0, (int)DEF_BUFFSIZE);
+							_FileData.Read(data, 0, DEF_BUFFSIZE);
 							UpdateCrc(data, DEF_BUFFSIZE);
 							filealldata -= DEF_BUFFSIZE;
 						}
 						else
 						{
-							int n1 = _FileData.Read(data, 0, (int)filealldata);
+							_FileData.Read(data, 0, (int)filealldata);
 							UpdateCrc(data, (int)filealldata);
 							filealldata = 0;
 						}
@@ -883,7 +883,7 @@ namespace EvviZa
 		{
 			if( _FileData.Position != _FileData.Length)
 			{
-				long ret = _FileData.Seek(0, SeekOrigin.End);
+				_FileData.Seek(0, SeekOrigin.End);
 			}
 		}
 
@@ -996,7 +996,7 @@ namespace EvviZa
 		{
 			if (data.Length == 0)
 				return true;
-			string test = _Cipher.DecryptString(data);
+			_Cipher.DecryptString(data);
 			if (_Cipher.HadError)
 				return false;
 			return true;
@@ -1066,14 +1066,14 @@ namespace EvviZa
             if (readLen == 0)
             { //else user sent the string length
                 byte[] lenData = new byte[4];
-                int cnt = this._FileData.Read(lenData, 0, 4);
+                this._FileData.Read(lenData, 0, 4);
                 readLen = System.BitConverter.ToInt32(lenData, 0);
             }
 
             if (readLen <= 0)
                 return string.Empty;
 			byte[] strData = new byte[readLen];
-			int n = this._FileData.Read(strData, 0, readLen);
+			this._FileData.Read(strData, 0, readLen);
 			return System.Text.Encoding.GetEncoding(1252).GetString(strData);
 		}
 
@@ -1101,7 +1101,7 @@ namespace EvviZa
             if (readLen <= 0)
                 return string.Empty;
             byte[] strData = new byte[readLen]; // local stack, not global variable!
-			int n = this._FileData.Read(strData, 0, readLen);
+			this._FileData.Read(strData, 0, readLen);
 			return System.Text.Encoding.UTF8.GetString(strData);
 		}
 
@@ -1144,14 +1144,14 @@ namespace EvviZa
             ChkReadWrite(false);
 
 			byte[] len = new byte[4]; // local stack, not global variable!
-			int n = this._FileData.Read(len, 0, 4);
+			this._FileData.Read(len, 0, 4);
 			int val = System.BitConverter.ToInt32(len, 0);
 
 			if (val <= 0)
 				return string.Empty;
 
 			byte[] data = new byte[val]; // local stack, not global variable!
-			int nn = this._FileData.Read(data, 0, val);
+			this._FileData.Read(data, 0, val);
 
 			string eval = System.Text.Encoding.GetEncoding(1252).GetString(data);
             
@@ -1165,16 +1165,15 @@ namespace EvviZa
 		{
             ChkReadWrite(false);
 			byte[] data = new byte[4]; // local stack, not global variable!
-			int n = this._FileData.Read(data, 0, 4);
-            int integer = System.BitConverter.ToInt32(data, 0);
-            return integer;
+			this._FileData.Read(data, 0, 4);
+            return System.BitConverter.ToInt32(data, 0);
         }
 
 		public byte ReadByte()
 		{
 			ChkReadWrite(false);
 			byte[] data = new byte[1]; // local stack, not global variable!
-			int n = this._FileData.Read(data, 0, 1);
+			this._FileData.Read(data, 0, 1);
 			return data[0];
 		}
 
@@ -1193,7 +1192,7 @@ namespace EvviZa
 		{
             ChkReadWrite(false);
             byte[] data = new byte[2]; // local stack, not global variable!
-			int n = this._FileData.Read(data, 0, 2);
+			this._FileData.Read(data, 0, 2);
             return System.BitConverter.ToInt16(data, 0);
         }
 
@@ -1201,9 +1200,8 @@ namespace EvviZa
 		{
             ChkReadWrite(false);
 			byte[] data = new byte[8]; // local stack, not global variable!
-			int n = this._FileData.Read(data, 0, 8);
-            long dat = System.BitConverter.ToInt64(data, 0);
-            return dat;
+			this._FileData.Read(data, 0, 8);
+            return System.BitConverter.ToInt64(data, 0);
         }
 
 		public bool ReadBool()
@@ -1219,9 +1217,8 @@ namespace EvviZa
 		{
             ChkReadWrite(false);
 			byte[] data = new byte[8]; // local stack, not global variable!
-			int n = this._FileData.Read(data, 0, 8);
-            double dbl = System.BitConverter.ToDouble(data, 0);
-            return dbl;
+			this._FileData.Read(data, 0, 8);
+            return System.BitConverter.ToDouble(data, 0);
         }
 
 		public uint ReadUint()
@@ -1229,7 +1226,7 @@ namespace EvviZa
 
 			ChkReadWrite(false);
 			byte[] data = new byte[4]; // local stack, not global variable!
-			int n = this._FileData.Read(data, 0, 4);
+			this._FileData.Read(data, 0, 4);
 			return System.BitConverter.ToUInt32(data, 0);
 		}
         /// <summary>
@@ -1241,11 +1238,11 @@ namespace EvviZa
 
             ChkReadWrite(false);
             byte[] data = new byte[4]; // local stack, not global variable!
-            int n = this._FileData.Read(data, 0, 4);
+            this._FileData.Read(data, 0, 4);
             int nl = System.BitConverter.ToInt32(data, 0);
 
             data = new byte[nl]; // local stack, not global variable!
-            n = this._FileData.Read(data, 0, nl);
+            this._FileData.Read(data, 0, nl);
 
             using (var stream = new MemoryStream(data))
             using (var reader = new BinaryReader(stream))
