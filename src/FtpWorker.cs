@@ -134,8 +134,8 @@ namespace EvviZa {
       get { return m_ErrorMessage; }
     }
     public event FWEventDelegate FWEvent {
-      add { m_FWEvent = (FWEventDelegate)Delegate.Combine(m_FWEvent, value); } 
-      remove { m_FWEvent = (FWEventDelegate)Delegate.Remove(m_FWEvent, value); } 
+      add { m_FWEvent += value; }
+      remove { m_FWEvent -= value; }
     }
     public char PathSeparator {
       get { return m_Ftp.ServerFolderSeparator; }
@@ -585,14 +585,14 @@ namespace EvviZa {
           m_LogWriter.WriteLine(Strings.PIPE + e.Command);
         }
       }
-      bool stopping = DoEvent(FWEventArgs.EventType.FtpStatusMessage, Strings.COMMAND + e.Command);
+      DoEvent(FWEventArgs.EventType.FtpStatusMessage, Strings.COMMAND + e.Command);
     }
 
     private void OnDisconnected(object sender, EventArgs e) {
       if (m_LogWriter != null) {
         m_LogWriter.WriteLine(Strings.LOGMSG + Strings.DISCONNECTED);
       }
-      bool stopping = DoEvent(FWEventArgs.EventType.FtpStatusMessage, Strings.DISCONNECTED);
+      DoEvent(FWEventArgs.EventType.FtpStatusMessage, Strings.DISCONNECTED);
     }
     /// <summary>
     /// Progress spans a whole batch. m_TransferredBytes holds bytes from files already finished,
@@ -609,7 +609,7 @@ namespace EvviZa {
         // Clamped to 0..100 because the running count can pass the total set by SetForTransfer.
         if (percent < 0) percent = 0;
         if (percent > 100) percent = 100;
-        bool stopping = DoEvent(percent, counter + m_TransferredBytes, m_BytesTotal);
+        DoEvent(percent, counter + m_TransferredBytes, m_BytesTotal);
       }
     }
     /// <summary>
@@ -624,10 +624,10 @@ namespace EvviZa {
       }
     }
     private void OnReceivingFile(object sender, TransferringFileEventArgs e) {
-      bool stopping = DoEvent(FWEventArgs.EventType.FtpNewFile, e.RemoteFilename);
+      DoEvent(FWEventArgs.EventType.FtpNewFile, e.RemoteFilename);
     }
     private void OnSendingFile(object sender, TransferringFileEventArgs e) {
-      bool stopping = DoEvent(FWEventArgs.EventType.FtpNewFile, e.LocalFilename);
+      DoEvent(FWEventArgs.EventType.FtpNewFile, e.LocalFilename);
     }
     /// <summary>
     /// Reply lines always go to the log when one is open, but reach FWEvent only when
@@ -641,7 +641,7 @@ namespace EvviZa {
       }
       if (m_Session.StatusMessaging) {
         foreach (string msg in e.Reply.Lines) {
-          bool stopping = DoEvent(FWEventArgs.EventType.FtpStatusMessage, Strings.RESPOND + msg);
+          DoEvent(FWEventArgs.EventType.FtpStatusMessage, Strings.RESPOND + msg);
         }
       }
     }
@@ -649,7 +649,7 @@ namespace EvviZa {
       if (m_LogWriter != null) {
         m_LogWriter.WriteLine(Strings.CHANGED + StateName());
       }
-      bool stopping = DoEvent(FWEventArgs.EventType.FtpStatusMessage, Strings.CHANGED + StateName());
+      DoEvent(FWEventArgs.EventType.FtpStatusMessage, Strings.CHANGED + StateName());
     }
 
     /// <summary>
