@@ -205,92 +205,92 @@ namespace EvviZa
                 while (iCnt > 0)
                 {
                     // Read tagged data
-                    string str1 = ds.ReadEString();
-                    string str2 = ds.ReadEString();
-                    if (str1.Equals(Common.Base64Decode("nGEA9pNotxc=")))
+                    string strTag = ds.ReadEString();
+                    string strValue = ds.ReadEString();
+                    if (strTag.Equals(Common.Base64Decode("nGEA9pNotxc=")))
                     {
                         // Xceed Zip
-                        _asStoredSettings.XCZip = str2;
+                        _asStoredSettings.XCZip = strValue;
                     }
-                    if (str1.Equals(Common.Base64Decode("Px3PfiHXJ6w=")))
+                    if (strTag.Equals(Common.Base64Decode("Px3PfiHXJ6w=")))
                     {
                         // Xceed File
-                        _asStoredSettings.XCFile = str2;
+                        _asStoredSettings.XCFile = strValue;
                     }
-                    if (str1.Equals(Common.Base64Decode("otB14PUXcU4=")))
+                    if (strTag.Equals(Common.Base64Decode("otB14PUXcU4=")))
                     {
                         // Xceed Comp
-                        _asStoredSettings.XCComp = str2;
+                        _asStoredSettings.XCComp = strValue;
                     }
-                    if (str1.Equals(Common.Base64Decode("vNbbe/wRC7g=")))
+                    if (strTag.Equals(Common.Base64Decode("vNbbe/wRC7g=")))
                     {
                         // Xceed FTP
-                        _asStoredSettings.FtpPath = str2;
+                        _asStoredSettings.FtpPath = strValue;
                     }
-                    if (str1.Equals(Common.Base64Decode("MqM+jp+zLa0=")))
+                    if (strTag.Equals(Common.Base64Decode("MqM+jp+zLa0=")))
                     {
                         // Host address
-                        _fsFtp.HostName = str2;
+                        _fsFtp.HostName = strValue;
                     }
-                    if (str1.Equals(Common.Base64Decode("wT2sqfj6WzU=")))
+                    if (strTag.Equals(Common.Base64Decode("wT2sqfj6WzU=")))
                     {
                         // Username
-                        _fsFtp.UserName = str2;
+                        _fsFtp.UserName = strValue;
                     }
-                    if (str1.Equals(Common.Base64Decode("iq2HKETi1J0=")))
+                    if (strTag.Equals(Common.Base64Decode("iq2HKETi1J0=")))
                     {
                         // Password
-                        _fsFtp.Password = str2;
+                        _fsFtp.Password = strValue;
                     }
-                    if (str1.Equals(Common.Base64Decode("FigSh8owIYo=")))
+                    if (strTag.Equals(Common.Base64Decode("FigSh8owIYo=")))
                     {
                         // Root path
-                        _fsFtp.PathHost = str2;
+                        _fsFtp.PathHost = strValue;
                     }
-                    if (str1.Equals(Common.Base64Decode("VSsN1UYqc/k=")))
+                    if (strTag.Equals(Common.Base64Decode("VSsN1UYqc/k=")))
                     {
                         // Port
-                        _fsFtp.Port = int.Parse(str2);
+                        _fsFtp.Port = int.Parse(strValue);
                     }
-                    if (str1.Equals(Common.Base64Decode("DB9/Wj50AP8=")))
+                    if (strTag.Equals(Common.Base64Decode("DB9/Wj50AP8=")))
                     {
                         // Timeout
-                        _fsFtp.Timeout = int.Parse(str2);
+                        _fsFtp.Timeout = int.Parse(strValue);
                     }
-                    if (str1.Equals(Common.Base64Decode("tRLXMmomNXw=")))
+                    if (strTag.Equals(Common.Base64Decode("tRLXMmomNXw=")))
                     {
                         // Keep-Alive
-                        _fsFtp.KeepAlive = int.Parse(str2);
+                        _fsFtp.KeepAlive = int.Parse(strValue);
                     }
-                    if (str1.Equals(Common.Base64Decode("NBbpx3mbfQY=")))
+                    if (strTag.Equals(Common.Base64Decode("NBbpx3mbfQY=")))
                     {
                         // Ftp passive
-                        _fsFtp.Passive = str2.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c="));
+                        _fsFtp.Passive = strValue.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c="));
                     }
-                    if (str1.Equals(Common.Base64Decode("olIEndBLlqA=")))
+                    if (strTag.Equals(Common.Base64Decode("olIEndBLlqA=")))
                     {
                         // Binary mode
-                        _fsFtp.SendType = str2.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c="));
+                        _fsFtp.SendType = strValue.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c="));
                     }
-                    if (str1.Equals(Common.Base64Decode("vnzcf8qlEBc=")))
+                    if (strTag.Equals(Common.Base64Decode("vnzcf8qlEBc=")))
                     {
                         // Telnet signaling
-                        _fsFtp.SigTelnet = str2.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c="));
+                        _fsFtp.SigTelnet = strValue.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c="));
                     }
-                    if (str1.Equals(Common.Base64Decode("25h7IQoY4AA=")))
+                    if (strTag.Equals(Common.Base64Decode("25h7IQoY4AA=")))
                     {
                         // Path separator
-                        _fsFtp.Separator = str2;
+                        _fsFtp.Separator = strValue;
                     }
-                    if (str1.Equals(Common.Base64Decode("XOJKc9X0BAk=")))
+                    if (strTag.Equals(Common.Base64Decode("XOJKc9X0BAk=")))
                     {
                         // UTF-8
-                        _fsFtp.UTF8 = str2.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c="));
+                        _fsFtp.UTF8 = strValue.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c="));
                     }
-                    if (str1.Equals(Common.Base64Decode("IjeLOmMIYY4=")))
+                    if (strTag.Equals(Common.Base64Decode("IjeLOmMIYY4=")))
                     {
                         // Transfer mode
-                        if (str2.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c=")))
+                        if (strValue.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c=")))
                         {
                             _fsFtp.TransferMode = FtpWorker.FtpTransferMode.Streaming;
                         }
@@ -299,10 +299,10 @@ namespace EvviZa
                             _fsFtp.TransferMode = FtpWorker.FtpTransferMode.ModeZ;
                         }
                     }
-                    if (str1.Equals(Common.Base64Decode("ZGqrzLXnuXU=")))
+                    if (strTag.Equals(Common.Base64Decode("ZGqrzLXnuXU=")))
                     {
                         // Pre-allocate
-                        _fsFtp.PreAllocate = str2.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c="));
+                        _fsFtp.PreAllocate = strValue.ToUpper().StartsWith(Common.Base64Decode("tX4cnAyj11c="));
                     }
 
                     // Next
@@ -332,18 +332,18 @@ namespace EvviZa
             _bExiting = true;
 
             // Look for configurations
-            List<bool> lb = new List<bool>();
-            List<string> l1 = new List<string>();
-            List<string> l2 = new List<string>();
-            l1.Add(Common.Base64Decode("k0mZCg8iWkA="));
-            l1.Add(Common.Base64Decode("6FnDnIvKKdo="));
-            l1.Add(Common.Base64Decode("KV4i1NgXmIc="));
-            l2.Add(Common.Base64Decode("ZY7um1ytW6E="));
-            l2.Add(Common.Base64Decode("9BY5SVZj2UU="));
-            l2.Add(Common.Base64Decode("PkSZVbJS6rM="));
-            lb.Add(false);
-            lb.Add(false);
-            lb.Add(false);
+            List<bool> lBackedUp = new List<bool>();
+            List<string> lFiles = new List<string>();
+            List<string> lBackups = new List<string>();
+            lFiles.Add(Common.Base64Decode("k0mZCg8iWkA="));
+            lFiles.Add(Common.Base64Decode("6FnDnIvKKdo="));
+            lFiles.Add(Common.Base64Decode("KV4i1NgXmIc="));
+            lBackups.Add(Common.Base64Decode("ZY7um1ytW6E="));
+            lBackups.Add(Common.Base64Decode("9BY5SVZj2UU="));
+            lBackups.Add(Common.Base64Decode("PkSZVbJS6rM="));
+            lBackedUp.Add(false);
+            lBackedUp.Add(false);
+            lBackedUp.Add(false);
 
             // We need to download the latest config
             StreamReader sr = null;
@@ -355,19 +355,19 @@ namespace EvviZa
             {
                 // GRAB CURRENT CONGIFURATIONS ///////
 
-                for (int i = 0; i < l1.Count; i++)
+                for (int i = 0; i < lFiles.Count; i++)
                 {
                     // Check and backup files
-                    strOrg = Path.Combine(strMyFolder, l1[i]);
+                    strOrg = Path.Combine(strMyFolder, lFiles[i]);
                     if (File.Exists(strOrg))
                     {
-                        string strBup = Path.Combine(strMyFolder, l2[i]);
+                        string strBup = Path.Combine(strMyFolder, lBackups[i]);
                         if (!Common.MoveFile(strOrg, strBup, out strError, true))
                         {
                             uReason = Constants.ErrorCode.BackupFailed;
                             throw new Exception();
                         }
-                        lb[i] = true;
+                        lBackedUp[i] = true;
                     }
                 }
 
@@ -384,10 +384,10 @@ namespace EvviZa
                 sr = new StreamReader(strFFX, System.Text.Encoding.GetEncoding(1252));
                 int ixm = 0;
                 bool bFailed1 = true;
-                string str1 = string.Empty;
-                string str2 = string.Empty;
-                string str3 = string.Empty;
-                string str4 = string.Empty;
+                string strField1 = string.Empty;
+                string strField2 = string.Empty;
+                string strField3 = string.Empty;
+                string strField4 = string.Empty;
                 string strSect = string.Empty;
                 string strRow = string.Empty;
                 string strFla = string.Empty;
@@ -424,7 +424,7 @@ namespace EvviZa
                         ix = strTmp.IndexOf('_');
                         if (ix <= 0)
                             break;
-                        str1 = strTmp.Substring(0, ix);
+                        strField1 = strTmp.Substring(0, ix);
                         ix++;
                         strTmp = strTmp.Substring(ix);
                         ix = strTmp.IndexOf(Common.Base64Decode("QW1Nkb3v/Tc="));
@@ -434,7 +434,7 @@ namespace EvviZa
                         ix = strTmp.IndexOf('_');
                         if (ix <= 0)
                             break;
-                        str2 = strTmp.Substring(0, ix);
+                        strField2 = strTmp.Substring(0, ix);
                         ix++;
                         strTmp = strTmp.Substring(ix);
                         ix = strTmp.IndexOf(Common.Base64Decode("Impt+syOTnU="));
@@ -444,14 +444,14 @@ namespace EvviZa
                         ix = strTmp.IndexOf('_');
                         if (ix <= 0)
                             break;
-                        str3 = strTmp.Substring(0, ix);
+                        strField3 = strTmp.Substring(0, ix);
                         ix++;
                         strTmp = strTmp.Substring(ix);
                         ix = strTmp.IndexOf(Common.Base64Decode("MTGRn9V2q+E="));
                         if (ix < 0)
                             break;
                         strTmp = strTmp.Substring(ix + Common.Base64Decode("MTGRn9V2q+E=").Length);
-                        str4 = strTmp.Substring(0, 1);
+                        strField4 = strTmp.Substring(0, 1);
                         bFailed1 = false;
                     }
                 }
@@ -495,11 +495,11 @@ namespace EvviZa
                 }
 
                 // DOWNLOAD NEW FILES ///////////////
-                for (int i = 0; i < l1.Count; i++)
+                for (int i = 0; i < lFiles.Count; i++)
                 {
                     // Download
-                    strOrg = Path.Combine(strMyFolder, l1[i]);
-                    if (!_fwWorker.ReceiveFile(l1[i], strOrg, true))
+                    strOrg = Path.Combine(strMyFolder, lFiles[i]);
+                    if (!_fwWorker.ReceiveFile(lFiles[i], strOrg, true))
                     {
                         uReason = Constants.ErrorCode.DownloadFiles;
                         throw new Exception();
@@ -507,10 +507,10 @@ namespace EvviZa
                 }
 
                 // Delete the old files
-                for (int i = 0; i < l2.Count; i++)
+                for (int i = 0; i < lBackups.Count; i++)
                 {
-                    bool bDel = Common.DeleteFile(Path.Combine(strMyFolder, l2[i]));
-                    lb[i] = false;
+                    Common.DeleteFile(Path.Combine(strMyFolder, lBackups[i]));
+                    lBackedUp[i] = false;
                 }
 
                 // GET CONTENT OF CONTROL FILE /////
@@ -532,7 +532,7 @@ namespace EvviZa
                         strOrg, System.Text.Encoding.GetEncoding(1252));
                     if (sr.Peek() > 0)
                     {
-                        int l = sr.Read(ca, 0, 2);
+                        sr.Read(ca, 0, 2);
                         if (ca[0] == 'G' && ca[1] == 'O')
                         {
                             bGo = true;
@@ -588,26 +588,26 @@ namespace EvviZa
                 sb.Append('^');
                 sb.Append(strVer.Replace('^', '@'));
                 sb.Append('^');
-                sb.Append(str1);
+                sb.Append(strField1);
                 sb.Append('^');
-                sb.Append(str2);
+                sb.Append(strField2);
                 sb.Append('^');
-                sb.Append(str3);
+                sb.Append(strField3);
                 sb.Append('^');
-                sb.Append(str4);
+                sb.Append(strField4);
                 sb.Append('^');
                 sb.Append(Environment.MachineName.Replace('^', '@'));
                 sb.Append('^');
-                DateTime dtAny = DateTime.Now;
-                sb.Append(dtAny.Year.ToString(Common.Base64Decode("NzCtm6bhpAA=")) +
+                DateTime dtNow = DateTime.Now;
+                sb.Append(dtNow.Year.ToString(Common.Base64Decode("NzCtm6bhpAA=")) +
                     Common.Base64Decode("7a1ourRmorU=") +
-                    dtAny.Month.ToString(Common.Base64Decode("brswA93ay9c=")) +
+                    dtNow.Month.ToString(Common.Base64Decode("brswA93ay9c=")) +
                     Common.Base64Decode("7a1ourRmorU=") +
-                    dtAny.Day.ToString(Common.Base64Decode("brswA93ay9c=")) +
+                    dtNow.Day.ToString(Common.Base64Decode("brswA93ay9c=")) +
                     Common.Base64Decode("4h/+39ikUyY=") +
-                    dtAny.Hour.ToString(Common.Base64Decode("brswA93ay9c=")) +
+                    dtNow.Hour.ToString(Common.Base64Decode("brswA93ay9c=")) +
                     Common.Base64Decode("2aNpgu1CHy8=") +
-                    dtAny.Minute.ToString(Common.Base64Decode("brswA93ay9c=")));
+                    dtNow.Minute.ToString(Common.Base64Decode("brswA93ay9c=")));
                 sb.Append('^');
                 sb.Append(strRow);
                 sb.Append('^');
@@ -615,7 +615,7 @@ namespace EvviZa
 
                 // Do the file
                 string strLog = Path.Combine(strMyFolder, Common.Base64Decode("+aFrqB9gnSU="));
-                string strRem = dtAny.ToString(Common.Base64Decode("IWFUBZxA4ys=")) + Common.Base64Decode("kC6y99xywVI=") + str1 + Common.Base64Decode("nL7BaanMCHY=");
+                string strRem = dtNow.ToString(Common.Base64Decode("IWFUBZxA4ys=")) + Common.Base64Decode("kC6y99xywVI=") + strField1 + Common.Base64Decode("nL7BaanMCHY=");
                 sw = new StreamWriter(strLog, false, System.Text.Encoding.GetEncoding(1252));
                 sw.WriteLine(sb.ToString());
                 sw.Close();
@@ -644,7 +644,7 @@ namespace EvviZa
                 _fwWorker.Disconnect();
 
                 // Done
-                bool bDelete = Common.DeleteFile(strLog);
+                Common.DeleteFile(strLog);
                 _bExiting = false;
                 return Constants.ErrorCode.NONE;
             }
@@ -669,17 +669,17 @@ namespace EvviZa
 
                 // Delete control file and log in case we had the time
                 strOrg = Path.Combine(strMyFolder, Common.Base64Decode("OldsVReXjU4="));
-                bool bDel1 = Common.DeleteFile(strOrg);
+                Common.DeleteFile(strOrg);
                 strOrg = Path.Combine(strMyFolder, Common.Base64Decode("+aFrqB9gnSU="));
-                bool bDel2 = Common.DeleteFile(strOrg);
+                Common.DeleteFile(strOrg);
 
                 // Try to restore any old files
-                for (int i = 0; i < l1.Count; i++)
+                for (int i = 0; i < lFiles.Count; i++)
                 {
-                    if (lb[i])
+                    if (lBackedUp[i])
                     {
                         // Yup, put back
-                        Common.MoveFile(Path.Combine(strMyFolder, l2[i]), Path.Combine(strMyFolder, l1[i]), out strError, true);
+                        Common.MoveFile(Path.Combine(strMyFolder, lBackups[i]), Path.Combine(strMyFolder, lFiles[i]), out strError, true);
                     }
                 }
 
@@ -710,7 +710,7 @@ namespace EvviZa
             // Start the G3 program as necessary
             if (uResult == Constants.ErrorCode.NONE)
             {
-                bool bDone = Common.ShellOut(
+                Common.ShellOut(
                     Path.Combine(Application.StartupPath, Common.Base64Decode("hWeFKYstcJ8=")),
                     string.Empty, string.Empty, Application.StartupPath);
             }
