@@ -35,7 +35,7 @@ namespace EvviZa
 		/// 4-byte CRC and a 4-byte storage type. Data starts at offset 25.
 		/// </summary>
 		public const int HEADER_SIZE = 25;
-		private bool _CanUpdate;
+		private bool _NeedNewer;
 		private string _FileName;
 		private string _ErrorMsg;
 		private bool _IsOpen;
@@ -193,7 +193,7 @@ namespace EvviZa
 		{ get { return _ReadOnly; } }
 
 		public bool NeedNewer
-		{ get { return _CanUpdate; } }
+		{ get { return _NeedNewer; } }
 
 		public string FileName
 		{
@@ -262,7 +262,7 @@ namespace EvviZa
 		/// </summary>
 		public bool Open(bool write, bool noCheck)
 		{
-			_CanUpdate = false;
+			_NeedNewer = false;
 			bool ret = false;
             _ErrorMsg = string.Empty;
 			_UsingCRC = false;
@@ -327,7 +327,7 @@ namespace EvviZa
 				// callers can offer an update. Older or equal versions open.
 				if (_FileVersion > GetVersion(_StorageType))
 				{
-					_CanUpdate = true;
+					_NeedNewer = true;
 					throw new Exception("Data File Is From Newer Version. Please Update EzStamp via Help | Check For Update");
 				}
 
@@ -429,7 +429,7 @@ namespace EvviZa
 			_Crc = 0xffffffff;
 			bool opened = false;
 			int ntimes = 10;
-			_CanUpdate = false;
+			_NeedNewer = false;
 
 			try
 			{
@@ -473,7 +473,7 @@ namespace EvviZa
 				// the call, not the type stored in the file.
 				if (_FileVersion > GetVersion(_StorageType))
 				{
-					_CanUpdate = true;
+					_NeedNewer = true;
 					throw new Exception("Patch Data File Is From Newer Version of Software Than Installed. Please Update EzStamp via Help | Check For Update");
 				}
 
@@ -564,7 +564,7 @@ namespace EvviZa
 			_Crc = 0xffffffff;
 			bool opened = false;
 			int ntimes = 10;
-			_CanUpdate = false;
+			_NeedNewer = false;
 
 			try
 			{
@@ -615,7 +615,7 @@ namespace EvviZa
 
 				if (_FileVersion > GetVersion(_StorageType))
 				{
-					_CanUpdate = true;
+					_NeedNewer = true;
 					throw new Exception("Patch Data File Is From Newer Version of Software Than Installed. Please Update EzStamp via Help | Check For Update");
 				}
 

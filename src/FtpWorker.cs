@@ -653,10 +653,11 @@ namespace EvviZa {
     }
 
     /// <summary>
-    /// Entries with either skipped name are marked invalid, so they never reach GetFolderContents.
+    /// Entries for the current and the parent folder are marked invalid, so they never reach
+    /// GetFolderContents.
     /// </summary>
     public void OnParsingListingLine(Object sender, ParsingListingLineEventArgs e) {
-      if (e.Item.Name == Strings.SKIPPED_NAME || e.Item.Name == Strings.SKIPPED_NAME2) {
+      if (e.Item.Name == Strings.CURRENT_FOLDER || e.Item.Name == Strings.PARENT_FOLDER) {
         e.Valid = false;
       }
     }

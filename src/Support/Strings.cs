@@ -11,6 +11,7 @@ namespace App.Support
         public const string CHANGED = "State: ";
         public const string COLONSPACE = ": ";
         public const string COMMAND = "Command: ";
+        public const string CURRENT_FOLDER = ".";
         public const string DEFAULT = "DEFAULT";
         public const string DISCONNECTED = "Disconnected.";
         public const string ERROR_CONNECT = "Cannot connect: ";
@@ -33,13 +34,12 @@ namespace App.Support
         public const string LOG_START_SESSION = "Session started ";
         public const string MAGICWORD = "guest@";
         public const string NOT_CONNECTED = "Not connected.";
+        public const string PARENT_FOLDER = "..";
         public const string PASS = "PASS";
         public const string PASSWORD_REDACTED = "| PASS ********";
         public const string PIPE = "| ";
         public const string RESPOND = "Reply: ";
         public const string ROOT = "\\";
-        public const string SKIPPED_NAME = ".";
-        public const string SKIPPED_NAME2 = "..";
         public const string SLASH = "/";
         public const string TO = " to ";
     }
